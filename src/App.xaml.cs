@@ -282,8 +282,8 @@ public partial class App : Application
 	{
 		if (mw != null && !mw.IsLoaded)
 		{
-			mw.Visibility = Visibility.Hidden;
 			mw.Show();
+			mw.Visibility = Visibility.Hidden;
 		}
 	}
 

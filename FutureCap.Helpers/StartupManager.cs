@@ -1,0 +1,6 @@
+namespace FutureCap.Helpers;
+
+public static class StartupManager
+{
+	public static string StartupTargetPath { get; set; }
+}

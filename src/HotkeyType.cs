@@ -1,0 +1,6 @@
+namespace FutureCap;
+
+public enum HotkeyType
+{
+	All
+}
