@@ -152,12 +152,12 @@ public partial class App : Application
 		{
 			return string.Empty;
 		}
-		string text = NormalizeArg(args.FirstOrDefault((string a) => !string.IsNullOrWhiteSpace(a)));
-		if (text == "s")
+		string command = NormalizeArg(args.FirstOrDefault((string a) => !string.IsNullOrWhiteSpace(a)));
+		if (command == "s")
 		{
 			return "capture";
 		}
-		return text;
+		return command;
 	}
 
 	private bool TryHandleDeepLink(MainWindow mainWindow, string[] args)
@@ -166,31 +166,31 @@ public partial class App : Application
 		{
 			return false;
 		}
-		string text = args.FirstOrDefault((string a) => !string.IsNullOrWhiteSpace(a) && a.TrimStart(Array.Empty<char>()).StartsWith("futurecap:", StringComparison.OrdinalIgnoreCase));
-		if (string.IsNullOrEmpty(text))
+		string link = args.FirstOrDefault((string a) => !string.IsNullOrWhiteSpace(a) && a.TrimStart(Array.Empty<char>()).StartsWith("futurecap:", StringComparison.OrdinalIgnoreCase));
+		if (string.IsNullOrEmpty(link))
 		{
 			return false;
 		}
 		try
 		{
-			Uri uri = new Uri(text.Trim());
-			string text2 = uri.Host;
-			if (string.IsNullOrEmpty(text2))
+			Uri uri = new Uri(link.Trim());
+			string action = uri.Host;
+			if (string.IsNullOrEmpty(action))
 			{
-				text2 = uri.AbsolutePath.Trim('/');
+				action = uri.AbsolutePath.Trim('/');
 			}
-			text2 = text2.ToLowerInvariant();
-			if (text2 == "capture")
+			action = action.ToLowerInvariant();
+			if (action == "capture")
 			{
-				Dictionary<string, string> dictionary = ParseQueryString(uri.Query);
+				Dictionary<string, string> parameters = ParseQueryString(uri.Query);
 				ScreenshotRequest screenshotRequest = new ScreenshotRequest
 				{
-					Auth_token = (dictionary.TryGetValue("auth_token", out var value) ? value : null),
-					Api_base_url = (dictionary.TryGetValue("api_base_url", out var value2) ? value2 : null)
+					Auth_token = (parameters.TryGetValue("auth_token", out var authToken) ? authToken : null),
+					Api_base_url = (parameters.TryGetValue("api_base_url", out var apiBaseUrl) ? apiBaseUrl : null)
 				};
-				if (dictionary.TryGetValue("card_id", out var value3) && int.TryParse(value3, out var result))
+				if (parameters.TryGetValue("card_id", out var cardId) && int.TryParse(cardId, out var cardIdNumber))
 				{
-					screenshotRequest.Card_id = result;
+					screenshotRequest.Card_id = cardIdNumber;
 				}
 				EnsureHiddenLoaded(mainWindow);
 				mainWindow.CaptureRegion(HotkeyType.All, screenshotRequest);
@@ -203,7 +203,7 @@ public partial class App : Application
 		catch (Exception ex)
 		{
 			CriticalErrorReporter.ReportCritical("FutureCap.Starter.App.TryHandleDeepLink", ex, false);
-			string safeLink = text.Split('?')[0];
+			string safeLink = link.Split('?')[0];
 			WriteErrorLog($"FutureCap.Starter.App.TryHandleDeepLink: ошибка разбора deep link '{safeLink}'. Exception: {ex}");
 		}
 		return true;
@@ -211,65 +211,65 @@ public partial class App : Application
 
 	private static Dictionary<string, string> ParseQueryString(string query)
 	{
-		Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+		Dictionary<string, string> parameters = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		if (string.IsNullOrEmpty(query))
 		{
-			return dictionary;
+			return parameters;
 		}
-		string[] array = query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
-		foreach (string text in array)
+		string[] pairs = query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
+		foreach (string pair in pairs)
 		{
-			int num = text.IndexOf('=');
-			if (num < 0)
+			int separator = pair.IndexOf('=');
+			if (separator < 0)
 			{
-				dictionary[Uri.UnescapeDataString(text)] = string.Empty;
+				parameters[Uri.UnescapeDataString(pair)] = string.Empty;
 				continue;
 			}
-			string key = Uri.UnescapeDataString(text.Substring(0, num));
-			string value = Uri.UnescapeDataString(text.Substring(num + 1));
-			dictionary[key] = value;
+			string key = Uri.UnescapeDataString(pair.Substring(0, separator));
+			string value = Uri.UnescapeDataString(pair.Substring(separator + 1));
+			parameters[key] = value;
 		}
-		return dictionary;
+		return parameters;
 	}
 
 	private static void EnsureUriSchemeRegistered()
 	{
 		try
 		{
-			string text = null;
+			string exePath = null;
 			try
 			{
-				text = Process.GetCurrentProcess().MainModule?.FileName;
+				exePath = Process.GetCurrentProcess().MainModule?.FileName;
 			}
 			catch
 			{
 			}
-			if (string.IsNullOrEmpty(text))
+			if (string.IsNullOrEmpty(exePath))
 			{
 				try
 				{
-					text = Assembly.GetEntryAssembly()?.Location;
+					exePath = Assembly.GetEntryAssembly()?.Location;
 				}
 				catch
 				{
 				}
 			}
-			if (string.IsNullOrEmpty(text) || !File.Exists(text))
+			if (string.IsNullOrEmpty(exePath) || !File.Exists(exePath))
 			{
 				return;
 			}
-			string text2 = "\"" + text + "\" \"%1\"";
-			using RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("Software\\Classes\\futurecap");
-			if (registryKey == null)
+			string command = "\"" + exePath + "\" \"%1\"";
+			using RegistryKey schemeKey = Registry.CurrentUser.CreateSubKey("Software\\Classes\\futurecap");
+			if (schemeKey == null)
 			{
 				return;
 			}
-			using RegistryKey registryKey2 = registryKey.CreateSubKey("shell\\open\\command");
-			if (!string.Equals(registryKey2?.GetValue(null) as string, text2, StringComparison.OrdinalIgnoreCase))
+			using RegistryKey commandKey = schemeKey.CreateSubKey("shell\\open\\command");
+			if (!string.Equals(commandKey?.GetValue(null) as string, command, StringComparison.OrdinalIgnoreCase))
 			{
-				registryKey.SetValue(null, "URL:FutureCap Protocol");
-				registryKey.SetValue("URL Protocol", string.Empty);
-				registryKey2?.SetValue(null, text2);
+				schemeKey.SetValue(null, "URL:FutureCap Protocol");
+				schemeKey.SetValue("URL Protocol", string.Empty);
+				commandKey?.SetValue(null, command);
 			}
 		}
 		catch (Exception ex)
@@ -292,8 +292,8 @@ public partial class App : Application
 		try
 		{
 			CriticalErrorReporter.ReportCriticalObject("FutureCap.Starter.App.OnUnhandledException", e?.ExceptionObject, e?.IsTerminating ?? false);
-			string text = ((e?.ExceptionObject as Exception)?.ToString() ?? e?.ExceptionObject?.ToString());
-			WriteErrorLog("FutureCap.Starter.App.OnUnhandledException: неперехваченное исключение AppDomain. Exception: " + text);
+			string details = ((e?.ExceptionObject as Exception)?.ToString() ?? e?.ExceptionObject?.ToString());
+			WriteErrorLog("FutureCap.Starter.App.OnUnhandledException: неперехваченное исключение AppDomain. Exception: " + details);
 		}
 		catch
 		{
@@ -357,12 +357,12 @@ public partial class App : Application
 							await pipeServer.WaitForConnectionAsync();
 							using BinaryReader reader = new BinaryReader(pipeServer, Encoding.UTF8);
 							int length = reader.ReadInt32();
-							string[] array = new string[length];
+							string[] args = new string[length];
 							for (int i = 0; i < length; i++)
 							{
-								array[i] = reader.ReadString();
+								args[i] = reader.ReadString();
 							}
-							ProcessArgs(array);
+							ProcessArgs(args);
 						}
 					}
 					catch (Exception)
