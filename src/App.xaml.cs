@@ -98,7 +98,7 @@ public partial class App : Application
 
 	private void ProcessArgs(string[] args)
 	{
-		Dispatcher.Invoke((Action)delegate
+		Dispatcher.Invoke(delegate
 		{
 			try
 			{
@@ -152,7 +152,7 @@ public partial class App : Application
 		{
 			return string.Empty;
 		}
-		string command = NormalizeArg(args.FirstOrDefault((string a) => !string.IsNullOrWhiteSpace(a)));
+		string command = NormalizeArg(args.FirstOrDefault(a => !string.IsNullOrWhiteSpace(a)));
 		if (command == "s")
 		{
 			return "capture";
@@ -166,7 +166,7 @@ public partial class App : Application
 		{
 			return false;
 		}
-		string link = args.FirstOrDefault((string a) => !string.IsNullOrWhiteSpace(a) && a.TrimStart(Array.Empty<char>()).StartsWith("futurecap:", StringComparison.OrdinalIgnoreCase));
+		string link = args.FirstOrDefault(a => !string.IsNullOrWhiteSpace(a) && a.TrimStart().StartsWith("futurecap:", StringComparison.OrdinalIgnoreCase));
 		if (string.IsNullOrEmpty(link))
 		{
 			return false;
@@ -185,8 +185,8 @@ public partial class App : Application
 				Dictionary<string, string> parameters = ParseQueryString(uri.Query);
 				ScreenshotRequest screenshotRequest = new ScreenshotRequest
 				{
-					Auth_token = (parameters.TryGetValue("auth_token", out var authToken) ? authToken : null),
-					Api_base_url = (parameters.TryGetValue("api_base_url", out var apiBaseUrl) ? apiBaseUrl : null)
+					Auth_token = parameters.TryGetValue("auth_token", out var authToken) ? authToken : null,
+					Api_base_url = parameters.TryGetValue("api_base_url", out var apiBaseUrl) ? apiBaseUrl : null
 				};
 				if (parameters.TryGetValue("card_id", out var cardId) && int.TryParse(cardId, out var cardIdNumber))
 				{
@@ -292,7 +292,7 @@ public partial class App : Application
 		try
 		{
 			CriticalErrorReporter.ReportCriticalObject("FutureCap.Starter.App.OnUnhandledException", e?.ExceptionObject, e?.IsTerminating ?? false);
-			string details = ((e?.ExceptionObject as Exception)?.ToString() ?? e?.ExceptionObject?.ToString());
+			string details = (e?.ExceptionObject as Exception)?.ToString() ?? e?.ExceptionObject?.ToString();
 			WriteErrorLog("FutureCap.Starter.App.OnUnhandledException: неперехваченное исключение AppDomain. Exception: " + details);
 		}
 		catch
@@ -398,10 +398,9 @@ public partial class App : Application
 			stream.Connect(5000);
 			using BinaryWriter binaryWriter = new BinaryWriter(stream, Encoding.UTF8);
 			binaryWriter.Write(args.Length);
-			string[] array = args;
-			foreach (string value in array)
+			foreach (string arg in args)
 			{
-				binaryWriter.Write(value);
+				binaryWriter.Write(arg);
 			}
 		}
 		catch (Exception)
