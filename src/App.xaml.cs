@@ -121,7 +121,7 @@ public partial class App : Application
 						mainWindow.Exit();
 						break;
 					case "notify":
-						InstanceManager.TryNotifyMainProcess((args.Length <= 1) ? "" : args[1], (args.Length <= 2) ? "" : args[2], (!Enum.TryParse<BalloonIcon>((args.Length <= 3) ? "" : args[3], out var result)) ? BalloonIcon.Info : result);
+						InstanceManager.TryNotifyMainProcess(args.Length > 1 ? args[1] : "", args.Length > 2 ? args[2] : "", Enum.TryParse(args.Length > 3 ? args[3] : "", out BalloonIcon icon) ? icon : BalloonIcon.Info);
 						break;
 					default:
 						mainWindow.ForceActivate();
