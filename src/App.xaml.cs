@@ -40,7 +40,7 @@ public partial class App : Application
 	{
 		AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
 		TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
-		base.DispatcherUnhandledException += OnDispatcherUnhandledException;
+		DispatcherUnhandledException += OnDispatcherUnhandledException;
 		ConfigureCriticalErrorReporting();
 		try
 		{
