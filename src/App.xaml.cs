@@ -403,8 +403,10 @@ public partial class App : Application
 				binaryWriter.Write(arg);
 			}
 		}
-		catch (Exception)
+		catch (Exception ex)
 		{
+			CriticalErrorReporter.ReportCritical("FutureCap.Starter.App.SendArgsToRunningInstance", ex, false);
+			WriteErrorLog($"FutureCap.Starter.App.SendArgsToRunningInstance: не удалось передать команду запущенному экземпляру. Exception: {ex}");
 		}
 	}
 
